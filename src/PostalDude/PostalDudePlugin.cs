@@ -42,9 +42,9 @@ namespace PostalDude {
                                     "Assets/resource/2.mat");
         }
 
-        private static void LoadMaterialsWithRoRShader(string shaderAddress, params string[] materialAddressSubstrings) {
+        private static void LoadMaterialsWithRoRShader(string shaderAddress, params string[] materialAddresses) {
             Shader shader = Addressables.LoadAssetAsync<Shader>(shaderAddress).WaitForCompletion();
-            foreach (string address in materialAddressSubstrings) {
+            foreach (string address in materialAddresses) {
                 Material material = assetBundle.LoadAsset<Material>(address);
                 material.shader = shader;
                 materialsWithRoRShader.Add(material);
